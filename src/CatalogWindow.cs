@@ -50,7 +50,7 @@ namespace RalroTra
                 Log.Info("Catalog", "открытие каталога, ключ API: " + Log.MaskKey(_apiKey));
 
                 // Своя папка данных WebView2.
-                string dataFolder = Path.Combine(Path.GetTempPath(), "RalroTra_WV2");
+                string dataFolder = Path.Combine(Path.GetTempPath(), "RalroTra_WV2_Catalog");
                 CoreWebView2EnvironmentOptions opts = new CoreWebView2EnvironmentOptions(
                     "--disable-web-security", null, null, false);
                 CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, dataFolder, opts);

@@ -6,6 +6,41 @@ using Autodesk.Revit.UI;
 namespace RalroTra
 {
     // ---------------------------------------------------------------
+    // Рендер текущего вида
+    // ---------------------------------------------------------------
+    [Transaction(TransactionMode.Manual)]
+    public class CommandRender : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            Log.Info("Render", "нажата кнопка «Рендер»");
+            Document doc = commandData.Application.ActiveUIDocument?.Document;
+            ViewExportResult result = ViewImageExporter.Export(doc, "JalvotiaRenderView", null);
+            if (!result.Ok)
+            {
+                TaskDialog.Show("Jalvotia Render", "Не удалось снять текущий вид: " + result.Error
+                    + "\n\nЛог: " + Log.FilePath);
+                return Result.Failed;
+            }
+            App.WindowManager.ShowWindow(PluginSettings.GetApiKey(), result.Base64);
+            return Result.Succeeded;
+        }
+    }
+
+    // ---------------------------------------------------------------
+    // API-ключ
+    // ---------------------------------------------------------------
+    [Transaction(TransactionMode.ReadOnly)]
+    public class CommandSettings : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            Log.Info("Settings", "нажата кнопка «API Ключ»");
+            return new SettingsWindow().ShowDialog() == true ? Result.Succeeded : Result.Cancelled;
+        }
+    }
+
+    // ---------------------------------------------------------------
     // Каталог моделей
     // ---------------------------------------------------------------
     [Transaction(TransactionMode.Manual)]
@@ -45,6 +80,28 @@ namespace RalroTra
         {
             FrameOverlay.SetRatio("4:3");
             App.MarkRatio("4:3");
+            return Result.Succeeded;
+        }
+    }
+
+    [Transaction(TransactionMode.Manual)]
+    public class CommandRatio_9_16 : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            FrameOverlay.SetRatio("9:16");
+            App.MarkRatio("9:16");
+            return Result.Succeeded;
+        }
+    }
+
+    [Transaction(TransactionMode.Manual)]
+    public class CommandRatio_3_4 : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            FrameOverlay.SetRatio("3:4");
+            App.MarkRatio("3:4");
             return Result.Succeeded;
         }
     }

@@ -132,6 +132,16 @@ internal static partial class RibbonTabIcon
         return null;
     }
 
+    /// <summary>Ближайший предок нужного типа в визуальном дереве, или null.</summary>
+    private static T FindAncestor<T>(DependencyObject child) where T : DependencyObject
+    {
+        for (var parent = VisualTreeHelper.GetParent(child); parent != null; parent = VisualTreeHelper.GetParent(parent))
+        {
+            if (parent is T found) return found;
+        }
+        return null;
+    }
+
     /// <summary>
     /// Заменяет заголовок вкладки на «иконка + текст».
     /// </summary>
