@@ -64,20 +64,18 @@ namespace Autodesk.Revit.UI
 
         public void Raise() { lock (Raised) { Raised.Enqueue(_handler); } }
 
-        /// <summary>Выполняет поднятые события, как Revit в простое; возвращает их число.</summary>
-        public static int RunRaised(UIApplication app)
+        /// <summary>Выполняет поднятые события, как Revit в простое.</summary>
+        public static void RunRaised(UIApplication app)
         {
-            int count = 0;
             while (true)
             {
                 IExternalEventHandler handler;
                 lock (Raised)
                 {
-                    if (Raised.Count == 0) return count;
+                    if (Raised.Count == 0) return;
                     handler = Raised.Dequeue();
                 }
                 handler.Execute(app);
-                count++;
             }
         }
     }
@@ -159,7 +157,7 @@ namespace Autodesk.Revit.UI
     {
         protected RibbonItemData(string name, string text) { Name = name; Text = text; }
         public string Name { get; }
-        public string Text { get; set; }
+        public string Text { get; }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
         public ImageSource Image { get; set; }
