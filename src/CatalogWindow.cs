@@ -51,8 +51,7 @@ namespace RalroTra
 
                 // Своя папка данных WebView2.
                 string dataFolder = Path.Combine(Path.GetTempPath(), "RalroTra_WV2_Catalog");
-                CoreWebView2EnvironmentOptions opts = new CoreWebView2EnvironmentOptions(
-                    "--disable-web-security", null, null, false);
+                CoreWebView2EnvironmentOptions opts = new CoreWebView2EnvironmentOptions();
                 CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, dataFolder, opts);
                 await _web.EnsureCoreWebView2Async(env);
                 Log.Debug("Catalog", "WebView2 готов, версия: " + env.BrowserVersionString

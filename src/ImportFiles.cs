@@ -39,8 +39,8 @@ namespace RalroTra
     internal static class ImportFiles
     {
         /// <summary>
-        /// The OBJ is made to point at this name only when it has no mtllib line of its own; an
-        /// existing mtllib line is left untouched.
+        /// When an MTL is written, the OBJ's own mtllib lines are dropped and one line pointing at
+        /// this name is put at its top.
         /// </summary>
         public const string MaterialFileName = "model.mtl";
 
@@ -51,13 +51,13 @@ namespace RalroTra
             Directory.CreateDirectory(dir);
 
             string obj = payload.ObjText ?? "";
-            // An MTL counts only when it contains non-whitespace text; only then is an mtllib line
-            // added at the top of an OBJ that has none.
+            // An MTL counts only when it contains non-whitespace text; only then is the OBJ pointed
+            // at it.
             bool hasMtl = !string.IsNullOrWhiteSpace(payload.MtlText);
 
-            // Если в OBJ нет ссылки на материалы, добавляем ссылку на «model.mtl».
-            if (hasMtl && !Regex.IsMatch(obj, @"^\s*mtllib\s", RegexOptions.Multiline))
-                obj = "mtllib " + MaterialFileName + Environment.NewLine + obj;
+            // MTL пишется как «model.mtl», поэтому прежние ссылки mtllib в OBJ заменяем ссылкой на него.
+            if (hasMtl)
+                obj = "mtllib " + MaterialFileName + Environment.NewLine + Regex.Replace(obj, @"^[ \t]*mtllib[ \t].*\n?", "", RegexOptions.Multiline);
 
             // payload.Name comes from CleanName, so it contains no folder parts and the file stays
             // inside dir.

@@ -28,9 +28,11 @@ namespace RalroTra
                 if (p < 0) return null;
                 int colon = json.IndexOf(':', p + key.Length);
                 if (colon < 0) return null;
-                // The value starts at the first quote after the colon.
-                int q = json.IndexOf('"', colon + 1);
-                if (q < 0) return null;
+                // The value is a string only when a quote follows the colon; null, a number or a
+                // boolean gives null.
+                int q = colon + 1;
+                while (q < json.Length && char.IsWhiteSpace(json[q])) q++;
+                if (q >= json.Length || json[q] != '"') return null;
                 // Строка до закрывающей кавычки, с уважением к экранированию.
                 StringBuilder sb = new StringBuilder();
                 // Reads until an unescaped quote; without a closing quote, everything to the end

@@ -31,6 +31,8 @@ namespace RalroTra
         /// the most recent image is ever sent, and SendData clears it before sending.
         /// </summary>
         private string _pendingImage = null;
+        /// <summary>True while SendData delivers an image; a newer one waits in _pendingImage.</summary>
+        private bool _sending = false;
         /// <summary>
         /// Raised when the page posts START_RENDER. It may be null, and then the request is only
         /// logged.
@@ -302,14 +304,17 @@ namespace RalroTra
 
         /// <summary>
         /// Takes ownership of the pending image before the first await. An UpdateImage call during
-        /// the send therefore becomes a fresh pending image and triggers its own SendData.
+        /// the send therefore becomes a fresh pending image, sent when this send ends, so the
+        /// chunks of two images never share the page buffer at once.
         /// </summary>
         private async void SendData()
         {
+            if (_sending) return;
             // Сначала одна строка целиком.
             string img = _pendingImage;
             _pendingImage = null;
             if (string.IsNullOrEmpty(img)) return;
+            _sending = true;
 
             try
             {
@@ -337,6 +342,11 @@ namespace RalroTra
                 // returned above.
                 Log.Warn("Render", "одна строка не прошла (" + ex.Message + "), пробую частями");
                 await SendDataChunked(img);
+            }
+            finally
+            {
+                _sending = false;
+                if (_pendingImage != null && _isLoaded) SendData();
             }
         }
 

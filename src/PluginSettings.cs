@@ -42,7 +42,8 @@ public static class PluginSettings
         {
             using (var key = Registry.CurrentUser.CreateSubKey(RegistryPath))
             {
-                key.SetValue(KeyName, apiKey);
+                if (apiKey == null) key.DeleteValue(KeyName, false);
+                else key.SetValue(KeyName, apiKey);
             }
             Log.Info("Settings", "ключ сохранён: " + Log.MaskKey(apiKey));
         }

@@ -6,6 +6,7 @@
  * into memory and then deleted.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Autodesk.Revit.DB;
 
@@ -29,8 +30,9 @@ namespace RalroTra
     /// <summary>
     /// Export of a view (the active one by default) to PNG via the Revit API.
     /// <para>
-    ///  API: <c>doc.ExportImage(ImageExportOptions)</c> with <c>ExportRange.CurrentView</c> and
-    ///  <c>ZoomType.FitToPage</c> — Revit itself renders the contents of the view into a file.
+    ///  API: <c>doc.ExportImage(ImageExportOptions)</c> with <c>ExportRange.CurrentView</c> (or
+    ///  <c>SetOfViews</c> for a view passed in) and <c>ZoomType.FitToPage</c> — Revit itself
+    ///  renders the contents of the view into a file.
     ///  The PNG bytes are read back into Base64.
     /// </para>
     /// </summary>
@@ -77,10 +79,11 @@ namespace RalroTra
                     HLRandWFViewsFileType = ImageFileType.PNG,
                     ShadowViewsFileType = ImageFileType.PNG,        // kept consistent
                     ImageResolution = ImageResolution.DPI_72,
-                    ExportRange = ExportRange.CurrentView,          // export just this view
+                    ExportRange = view == null ? ExportRange.CurrentView : ExportRange.SetOfViews, // export just this view
                     PixelSize = PixelSize,
                     FitDirection = FitDirectionType.Horizontal
                 };
+                if (view != null) opts.SetViewsAndSheets(new List<ElementId> { view.Id });
                 Log.Info("Export", "экспорт вида «" + view2.Name + "» (" + view2.ViewType + "), "
                     + PixelSize + "px, FitToPage");
                 // ExportImage returns no output path, so the written file has to be found

@@ -4,7 +4,7 @@
  * начатой транзакции, откат убирает созданные в ней элементы. Импорт OBJ читает вершины
  * «v x y z» (при ImportUnit.Custom единица файла — CustomScale мм, внутренние единицы — футы)
  * и материалы из MTL рядом с OBJ; SKP и SAT дают экземпляр без геометрии. ExportImage пишет
- * пустой PNG: рендерер Revit здесь не воспроизводится.
+ * пустой PNG активного вида или каждого вида из списка: рендерер Revit здесь не воспроизводится.
  */
 using System;
 using System.Collections;
@@ -134,10 +134,16 @@ namespace Autodesk.Revit.DB
         public void ExportImage(ImageExportOptions options)
         {
             if (ActiveView == null) throw new InvalidOperationException("Нет активного вида.");
-            using (var bitmap = new Bitmap(options.PixelSize, options.PixelSize * 9 / 16))
+            // CurrentView — активный вид в «FilePath.png»; SetOfViews — каждый вид списка в «FilePath - имя вида.png».
+            IEnumerable<string> paths = options.ExportRange == ExportRange.CurrentView ? new[] { options.FilePath }
+                : options.ViewIds.Select(id => options.FilePath + " - " + GetElement(id).Name);
+            foreach (string path in paths)
             {
-                using (Graphics g = Graphics.FromImage(bitmap)) g.Clear(System.Drawing.Color.White);
-                bitmap.Save(options.FilePath + ".png", ImageFormat.Png);
+                using (var bitmap = new Bitmap(options.PixelSize, options.PixelSize * 9 / 16))
+                {
+                    using (Graphics g = Graphics.FromImage(bitmap)) g.Clear(System.Drawing.Color.White);
+                    bitmap.Save(path + ".png", ImageFormat.Png);
+                }
             }
         }
     }

@@ -256,7 +256,7 @@ namespace Autodesk.Revit.DB
     public enum ZoomFitType { FitToPage }
     public enum ImageFileType { PNG }
     public enum ImageResolution { DPI_72 }
-    public enum ExportRange { CurrentView }
+    public enum ExportRange { CurrentView, SetOfViews }
     public enum FitDirectionType { Horizontal }
 
     public class ImageExportOptions
@@ -269,5 +269,7 @@ namespace Autodesk.Revit.DB
         public ExportRange ExportRange { get; set; }
         public int PixelSize { get; set; }
         public FitDirectionType FitDirection { get; set; }
+        internal IList<ElementId> ViewIds = new List<ElementId>();
+        public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) { ViewIds = viewsAndSheets; }
     }
 }

@@ -138,7 +138,7 @@ namespace RalroTra.Tests
             Assert.False(File.Exists(Path.Combine(dir, "c.png")));
 
             payload.ObjText = "mtllib own.mtl\nv 0 0 0\n";
-            Assert.Equal(payload.ObjText, File.ReadAllText(ImportFiles.Write(payload, dir, out written, out bytes)));
+            Assert.Equal("mtllib model.mtl" + Environment.NewLine + "v 0 0 0\n", File.ReadAllText(ImportFiles.Write(payload, dir, out written, out bytes)));
         }
 
         [Fact]

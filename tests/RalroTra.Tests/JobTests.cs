@@ -18,7 +18,7 @@ namespace RalroTra.Tests
             byte[] png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
             const string meta = "{\"title\":\"Стул\",\"brand\":\"Acme\",\"category\":\"Мебель\",\"heightMm\":\"800\"}";
             ImportCollector.Begin("chair.obj");
-            ImportCollector.AddObjChunk("v -0.5 0 0.2\nv 0.5 0.4 1.");
+            ImportCollector.AddObjChunk("mtllib chair.mtl\nv -0.5 0 0.2\nv 0.5 0.4 1.");
             ImportCollector.AddObjChunk("0\nf 1 2 1\n");
             ImportCollector.AddMtl("newmtl wood\nmap_Kd wood.png\n");
             ImportCollector.AddTexture("wood.png", "data:image/png;base64," + Convert.ToBase64String(png));
@@ -58,6 +58,13 @@ namespace RalroTra.Tests
             Assert.Equal(ViewImageExporter.PixelSize, png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19]);
             Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "RalroTraTestView*.png"));
 
+            View view3D = doc.ActiveView;
+            doc.ActiveView = new ViewPlan { Name = "План" };
+            result = ViewImageExporter.Export(doc, "RalroTraTestView", view3D);
+            Assert.True(result.Ok, result.Error);
+            Assert.EndsWith(" - {3D}.png", result.FilePath);
+
+            doc.ActiveView = view3D;
             doc.ActiveView.IsTemplate = true;
             result = ViewImageExporter.Export(doc, "RalroTraTestView", null);
             Assert.False(result.Ok);

@@ -28,6 +28,7 @@ namespace RalroTra.Tests
         {
             Assert.Equal("a\"b\\c\nЖ", Json.Field("{\"k\": \"a\\\"b\\\\c\\n\\u0416\"}", "k"));
             Assert.Null(Json.Field("{\"subk\":\"x\"}", "k"));
+            Assert.Null(Json.Field("{\"k\": null, \"m\": \"x\"}", "k"));
             Assert.Equal(7, Json.Int("{\"n\":\"7\"}", "n"));
             Assert.Equal(12, Json.Int("{\"n\": 12.7}", "n"));
         }
