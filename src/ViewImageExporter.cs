@@ -52,10 +52,10 @@ namespace RalroTra
             var sw = System.Diagnostics.Stopwatch.StartNew();
             if (doc == null) { res.Error = "нет открытого документа"; Log.Warn("Export", res.Error); return res; }
             // Export the view passed in, otherwise the active one.
-            View view2 = view ?? doc.ActiveView;
-            if (view2 == null) { res.Error = "в документе нет активного вида"; Log.Warn("Export", res.Error); return res; }
-            res.ViewName = view2.Name;
-            if (view2.IsTemplate) { res.Error = "активный вид — шаблон вида"; Log.Warn("Export", res.Error + ": " + view2.Name); return res; }
+            View targetView = view ?? doc.ActiveView;
+            if (targetView == null) { res.Error = "в документе нет активного вида"; Log.Warn("Export", res.Error); return res; }
+            res.ViewName = targetView.Name;
+            if (targetView.IsTemplate) { res.Error = "активный вид — шаблон вида"; Log.Warn("Export", res.Error + ": " + targetView.Name); return res; }
 
             string dir = Path.GetTempPath();
             string prefix = Path.Combine(dir, filePrefix);
@@ -84,7 +84,7 @@ namespace RalroTra
                     FitDirection = FitDirectionType.Horizontal
                 };
                 if (view != null) opts.SetViewsAndSheets(new List<ElementId> { view.Id });
-                Log.Info("Export", "экспорт вида «" + view2.Name + "» (" + view2.ViewType + "), "
+                Log.Info("Export", "экспорт вида «" + targetView.Name + "» (" + targetView.ViewType + "), "
                     + PixelSize + "px, FitToPage");
                 // ExportImage returns no output path, so the written file has to be found
                 // afterwards by mask.
