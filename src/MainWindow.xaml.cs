@@ -63,11 +63,11 @@ namespace RalroTra
             {
                 // The WebView2 user data folder sits under the system temp directory in one fixed
                 // subfolder, so every window instance shares the same browser profile.
-                string localAppData = System.IO.Path.Combine(
+                string dataFolder = System.IO.Path.Combine(
                     System.IO.Path.GetTempPath(), "RalroTra_WV2");
 
                 var envOptions = new CoreWebView2EnvironmentOptions();
-                var env = await CoreWebView2Environment.CreateAsync(null, localAppData, envOptions);
+                var env = await CoreWebView2Environment.CreateAsync(null, dataFolder, envOptions);
                 await webView.EnsureCoreWebView2Async(env);
                 Log.Debug("Render", "WebView2 готов: " + env.BrowserVersionString);
 
