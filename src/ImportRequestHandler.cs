@@ -48,13 +48,13 @@ namespace RalroTra
                 if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true);
                 Directory.CreateDirectory(tempDir);
 
-                int texW; long texB;
-                string objPath = ImportFiles.Write(payload, tempDir, out texW, out texB);
-                // The count is logged only when textures were sent; texB is shown in whole
+                int texturesWritten; long textureBytes;
+                string objPath = ImportFiles.Write(payload, tempDir, out texturesWritten, out textureBytes);
+                // The count is logged only when textures were sent; textureBytes is shown in whole
                 // kilobytes.
                 if (payload.Textures.Count > 0)
-                    Log.Info("Import", "текстур записано: " + texW + " из " + payload.Textures.Count +
-                        " (" + (texB / 1024) + " КБ)");
+                    Log.Info("Import", "текстур записано: " + texturesWritten + " из " + payload.Textures.Count +
+                        " (" + (textureBytes / 1024) + " КБ)");
 
                 ImportReport report = RevitModelImporter.Import(doc, objPath, payload.MetaJson);
                 Log.Info("Import", "результат импорта: " + (report.Ok ? "OK" : "ошибка") + " — " + report.Message);
