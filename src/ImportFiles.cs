@@ -104,8 +104,8 @@ namespace RalroTra
             if (string.IsNullOrEmpty(base64)) return null;
             // For a data URL, everything up to and including the "base64," marker is dropped; 7 is
             // the length of that marker.
-            int comma = base64.IndexOf("base64,", StringComparison.OrdinalIgnoreCase);
-            if (comma >= 0) base64 = base64.Substring(comma + 7);
+            int marker = base64.IndexOf("base64,", StringComparison.OrdinalIgnoreCase);
+            if (marker >= 0) base64 = base64.Substring(marker + 7);
             return Convert.FromBase64String(base64.Trim());
         }
 
