@@ -13,7 +13,7 @@ namespace RalroTra;
 public static class PluginSettings
 {
     private const string RegistryPath = @"Software\RalroTra";
-    private const string KeyName = "UserApiKey";
+    private const string ApiKeyName = "UserApiKey";
 
     /// <summary>Рабочий масштаб импорта OBJ (ObjImportScale), запомненный между сессиями.</summary>
     private const string ObjScaleName = "ObjImportScale";
@@ -25,7 +25,7 @@ public static class PluginSettings
         try
         {
             using var key = Registry.CurrentUser.OpenSubKey(RegistryPath);
-            var value = key?.GetValue(KeyName) as string;
+            var value = key?.GetValue(ApiKeyName) as string;
             Log.Debug("Settings", "чтение ключа: " + Log.MaskKey(value));
             return value;
         }
@@ -42,8 +42,8 @@ public static class PluginSettings
         {
             using (var key = Registry.CurrentUser.CreateSubKey(RegistryPath))
             {
-                if (apiKey == null) key.DeleteValue(KeyName, false);
-                else key.SetValue(KeyName, apiKey);
+                if (apiKey == null) key.DeleteValue(ApiKeyName, false);
+                else key.SetValue(ApiKeyName, apiKey);
             }
             Log.Info("Settings", "ключ сохранён: " + Log.MaskKey(apiKey));
         }
