@@ -27,7 +27,7 @@ namespace RalroTra.Tests
             // ImportRequestHandler.Execute по шагам: под Mono метод не компилируется целиком,
             // он обращается к App.WindowManager, а тот держит окна WPF.
             ImportPayload payload = ImportCollector.Take();
-            string objPath = ImportFiles.Write(payload, Path.Combine(Dir, "import"), out int texW, out long texB);
+            string objPath = ImportFiles.Write(payload, Path.Combine(Dir, "import"), out int texturesWritten, out long textureBytes);
             var doc = new Document();
             ImportReport report = RevitModelImporter.Import(doc, objPath, payload.MetaJson);
 
